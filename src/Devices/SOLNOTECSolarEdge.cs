@@ -531,7 +531,7 @@ namespace SOLNOTEC.Devices
                             // Example: AcPower 2000 and battery total -300 give 1700, while
                             // AcPower 100 and battery -300 give 0 because of the floor. The
                             // generation total above still uses the raw AcPower.
-                            if (inv.FLOW(Math.Max(0d, Math.Round(inv.AcPower.Value + battery)), inv.LifetimeKWh))
+                            if (inv.UpdateMeterProperties(Math.Max(0d, Math.Round(inv.AcPower.Value + battery)), inv.LifetimeKWh))
                                 changed.Add(inv);
                         }
                     }
@@ -556,7 +556,7 @@ namespace SOLNOTEC.Devices
                             created.Add(HouseUse);
                         }
 
-                        if (HouseUse.FLOW(Math.Round(house.Value), (double?)null))
+                        if (HouseUse.UpdateMeterProperties(Math.Round(house.Value), (double?)null))
                             changed.Add(HouseUse);
 
                         gone.Add(HouseUse);
@@ -636,7 +636,7 @@ namespace SOLNOTEC.Devices
 
             // The common block is read only once per unit. After that, each pass reads only the
             // telemetry block.
-            SolarEdgeInverter inv = Inverters.FirstOrDefault(v => v.unit == unit);
+            SolarEdgeInverter inv = Inverters.FirstOrDefault(v => v.Unit == unit);
 
             if (inv == null)
             {
@@ -708,9 +708,9 @@ namespace SOLNOTEC.Devices
                 return null;
             }
 
-            // FLOW reports whether the values changed, and only changed inverters are sent through
-            // onUpdate.
-            if (inv.FLOW(c))
+            // UpdateMeterProperties reports whether the values changed, and only changed inverters
+            // are sent through onUpdate.
+            if (inv.UpdateMeterProperties(c))
                 changed.Add(inv);
 
             gone.Add(inv);
@@ -821,10 +821,10 @@ namespace SOLNOTEC.Devices
                             }
                         }
 
-                        if (GridImport.FLOW(Math.Max(0d, -pwr.Value), importKWh))
+                        if (GridImport.UpdateMeterProperties(Math.Max(0d, -pwr.Value), importKWh))
                             changed.Add(GridImport);
 
-                        if (GridExport.FLOW(Math.Max(0d, pwr.Value), exportKWh))
+                        if (GridExport.UpdateMeterProperties(Math.Max(0d, pwr.Value), exportKWh))
                             changed.Add(GridExport);
 
                         gone.Add(GridImport);
@@ -944,7 +944,7 @@ namespace SOLNOTEC.Devices
 
                     // eta turns unreadable floats into NaN, so a garbage register reaches the
                     // sensor as NaN rather than as a huge or infinite value.
-                    if (battery.FLOW(eta(temperature), eta(voltage), eta(current), eta(power), eta(level)))
+                    if (battery.UpdateMeterProperties(eta(temperature), eta(voltage), eta(current), eta(power), eta(level)))
                         changed.Add(battery);
                 }
             }

@@ -92,19 +92,19 @@ namespace SOLNOTEC.Devices
 
 			var   blockType   = registers[0];
 
-			var amperage      = SOLNOTECSolarEdge.uint16Scaled(registers, kRegSunSpecCurrent, kRegSunSpecCurrentScale);
+			var amperage      = SOLNOTECSolarEdge.usf(registers, kRegSunSpecCurrent, kRegSunSpecCurrentScale);
 			var phaseVoltage  = 
-				(blockType != 101) ? SOLNOTECSolarEdge.uint16Scaled(registers, kRegSunSpecPhaseVoltage, kRegSunSpecVoltageScale)
+				(blockType != 101) ? SOLNOTECSolarEdge.usf(registers, kRegSunSpecPhaseVoltage, kRegSunSpecVoltageScale)
 				                   : (double?)null;
 			double? voltage = (phaseVoltage.HasValue && (0 != phaseVoltage.Value)) ? phaseVoltage 
-			                                         : SOLNOTECSolarEdge.uint16Scaled(registers, kRegSunSpecLineVoltage, kRegSunSpecVoltageScale);
+			                                         : SOLNOTECSolarEdge.usf(registers, kRegSunSpecLineVoltage, kRegSunSpecVoltageScale);
 
-			var acPower       = SOLNOTECSolarEdge.int16Scaled(registers, kRegSunSpecPower,  kRegSunSpecPowerScale);
-			var frequency     = SOLNOTECSolarEdge.uint16Scaled(registers, kRegSunSpecFrequency, kRegSunSpecFrequencyScale);
+			var acPower       = SOLNOTECSolarEdge.sf(registers, kRegSunSpecPower,  kRegSunSpecPowerScale);
+			var frequency     = SOLNOTECSolarEdge.usf(registers, kRegSunSpecFrequency, kRegSunSpecFrequencyScale);
 			var energyTotal   = SOLNOTEC.Support.SOLNOTECModbus.uint32(registers, kRegSunSpecEnergy, false);
 			var energyScale   = (short)registers[kRegSunSpecEnergyScale];
 
-			var temperature   = SOLNOTECSolarEdge.int16Scaled(registers, kRegSunSpecTemperature, kRegSunSpecTemperatureScale);
+			var temperature   = SOLNOTECSolarEdge.sf(registers, kRegSunSpecTemperature, kRegSunSpecTemperatureScale);
 
 			var status        = registers[kRegSunSpecState];
 
