@@ -98,6 +98,58 @@ namespace SOLNOTEC.Tests
         public void Dispose() => Platform.Dispose();
     }
 
+    /// <summary>
+    /// Sits between the platform and the device and swallows every request for one address, so
+    /// that address stays silent; Swallowed counts them.
+    /// </summary>
+    sealed class SilentProxy : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly int devicePort, silent;
+        public int Swallowed;
+
+        public SilentProxy(int devicePort, int silent)
+        {
+            this.devicePort = devicePort;
+            this.silent = silent;
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true) relay(listener.AcceptTcpClient());
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        void relay(TcpClient client)
+        {
+            TcpClient device = new TcpClient("127.0.0.1", devicePort);
+            NetworkStream up = client.GetStream(), down = device.GetStream();
+            new Thread(() => { try { down.CopyTo(up); } catch (Exception) { } }) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    // every request the platform sends is 12 bytes: header, function, address, count
+                    byte[] request = new byte[12];
+                    while (true)
+                    {
+                        up.ReadExactly(request);
+                        if ((request[8] << 8 | request[9]) == silent) Interlocked.Increment(ref Swallowed);
+                        else down.Write(request);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => listener.Stop();
+    }
+
     public class SolarEdgeTests
     {
         static readonly string[] All = { "Inverter.1", "GridImport", "GridExport", "HouseUse", "Battery.1.1" };
@@ -277,6 +329,23 @@ namespace SOLNOTEC.Tests
                 // the first grid meter drives the grid sensors; house use is both inverters plus import
                 Assert.Equal(500, host.Platform.GridImport.powerMeter.power);
                 Assert.Equal(6500, host.Platform.HouseUse.powerMeter.power);
+            }
+        }
+
+        [Fact]
+        public void A_battery_base_that_stays_silent_is_probed_three_times_then_dropped()
+        {
+            using (Device device = new Device())
+            using (SilentProxy proxy = new SilentProxy(device.Port, 57856))
+            using (Host host = new Host())
+            {
+                host.Platform.timeoutSeconds = 1;
+                Assert.True(host.Platform.Link("127.0.0.1", proxy.Port));
+                for (int i = 0; i < 3; i++) host.Platform.pollingUpdate();
+
+                Assert.Equal(3, proxy.Swallowed);
+                // the battery that answers is still read
+                Assert.Equal(-400, host.Sensor("Battery.1.1").powerMeter.power);
             }
         }
 

@@ -155,8 +155,8 @@ namespace SOLNOTEC.Devices
         // consecutive failed probes per unit and battery address
         readonly Dictionary<int, int> probeFails = new Dictionary<int, int>();
         /// <summary>
-        /// Per unit, the battery base addresses kept by the first discovery pass. Later passes
-        /// probe only these until Link clears the cache.
+        /// Per unit, the battery base addresses kept by the last pass. Later passes probe only
+        /// these until Link clears the cache.
         /// </summary>
         readonly Dictionary<byte, List<int>> invBatAddr = new Dictionary<byte, List<int>>();
         /// <summary>
@@ -949,9 +949,9 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            // Written only on discovery. Addresses that later stop answering stay in the cache
-            // until Link clears it.
-            if (discover) invBatAddr[unit] = found;
+            // Written on every pass, so an address that is not a known battery and fails its third
+            // probe leaves the cache; known batteries stay until Link clears it.
+            invBatAddr[unit] = found;
         }
 
         // ---------------------------------------------------------- helpers --
