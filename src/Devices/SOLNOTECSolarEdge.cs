@@ -4,8 +4,8 @@
  * synchronously and then hands later passes to a SOLNOTECPolling scheduler that calls
  * pollingUpdate. Each pass goes through poll_data, which walks every configured unit through
  * sweepInverter, sweepInverterMeter and sweepBatteries, sharing the created and changed lists and
- * the gone set. New sensors are then reported through onAdd and changed ones through onUpdate. A
- * poll ticket lets Link and Dispose cancel a pass that is already running, and dsync keeps two
+ * the present set. New sensors are then reported through onAdd and changed ones through onUpdate.
+ * A poll ticket lets Link and Dispose cancel a pass that is already running, and dsync keeps two
  * passes from running at once.
  */
 using System;
@@ -167,7 +167,7 @@ namespace SOLNOTEC.Devices
         // every sensor reported through onAdd since connect
         readonly HashSet<string> added = new HashSet<string>();
         // sensors confirmed present on the current enumeration
-        readonly HashSet<SolarEdgeSensor> gone = new HashSet<SolarEdgeSensor>();
+        readonly HashSet<SolarEdgeSensor> present = new HashSet<SolarEdgeSensor>();
 
         // battery register blocks, one per battery
         static readonly int[] batteryBases = { 57600, 57856, 58368 };
@@ -437,9 +437,9 @@ namespace SOLNOTEC.Devices
         /// Shared factory for every sensor built here except inverters: grid, house and battery
         /// sensors alike. It wires in the current console sink.
         /// </summary>
-        SolarEdgeSensor grid(string id, string name)
+        SolarEdgeSensor newSensor(string id, string name)
         {
-            onConsole?.Invoke($"SOLNOTECSolarEdge.grid {id}");
+            onConsole?.Invoke($"SOLNOTECSolarEdge.newSensor {id}");
 
             SolarEdgeSensor s = new SolarEdgeSensor(this, id, name)
             {
@@ -470,7 +470,7 @@ namespace SOLNOTEC.Devices
 
             // a fresh enumeration re-evaluates presence on every sensor found
             // this pass
-            gone.Clear();
+            present.Clear();
 
             // The Modbus client lives for one pass only; the finally block and the using statement
             // close it even when a sweep throws.
@@ -551,7 +551,7 @@ namespace SOLNOTEC.Devices
                     {
                         if (HouseUse == null)
                         {
-                            HouseUse = grid("HouseUse", "House Use");
+                            HouseUse = newSensor("HouseUse", "House Use");
                             HouseUse.powerMeter.hasPower = true;
                             created.Add(HouseUse);
                         }
@@ -559,7 +559,7 @@ namespace SOLNOTEC.Devices
                         if (HouseUse.UpdateMeterProperties(Math.Round(house.Value), (double?)null))
                             changed.Add(HouseUse);
 
-                        gone.Add(HouseUse);
+                        present.Add(HouseUse);
                     }
                 }
                 catch (Exception e)
@@ -602,7 +602,7 @@ namespace SOLNOTEC.Devices
 
             // sensors that answered again are marked available, so onUpdate
             // below fires for their restoration
-            foreach (SolarEdgeSensor s in gone)
+            foreach (SolarEdgeSensor s in present)
             {
                 if (!s.isAvailable)
                 {
@@ -713,7 +713,7 @@ namespace SOLNOTEC.Devices
             if (inv.UpdateMeterProperties(c))
                 changed.Add(inv);
 
-            gone.Add(inv);
+            present.Add(inv);
 
             return inv;
         }
@@ -809,8 +809,8 @@ namespace SOLNOTEC.Devices
 
                         if (GridImport == null)
                         {
-                            GridImport = grid("GridImport", "Grid Import");
-                            GridExport = grid("GridExport", "Grid Export");
+                            GridImport = newSensor("GridImport", "Grid Import");
+                            GridExport = newSensor("GridExport", "Grid Export");
 
                             foreach (SolarEdgeSensor s in new[] { GridImport, GridExport })
                             {
@@ -827,8 +827,8 @@ namespace SOLNOTEC.Devices
                         if (GridExport.UpdateMeterProperties(Math.Max(0d, pwr.Value), exportKWh))
                             changed.Add(GridExport);
 
-                        gone.Add(GridImport);
-                        gone.Add(GridExport);
+                        present.Add(GridImport);
+                        present.Add(GridExport);
                     }
                 }
             }
@@ -872,14 +872,14 @@ namespace SOLNOTEC.Devices
                     {
                         // Key that combines unit and base. Example: unit 2 and base 57600 give 2
                         // << 16 | 57600 = 188672; every base fits in the low 16 bits.
-                        int w = unit << 16 | b;
-                        int z;
-                        probeFails.TryGetValue(w, out z);
-                        probeFails[w] = ++z;
+                        int key = unit << 16 | b;
+                        int fails;
+                        probeFails.TryGetValue(key, out fails);
+                        probeFails[key] = ++fails;
 
                         // Only a timeout with fewer than three failures keeps the address for
                         // retry. An exception response drops it at once.
-                        if (m.lastException != 0 || z >= 3) continue;
+                        if (m.lastException != 0 || fails >= 3) continue;
 
                         found.Add(b);
                         continue;
@@ -901,7 +901,7 @@ namespace SOLNOTEC.Devices
                     string suffix = (Units.Count > 1 ? $" {Units.IndexOf(unit) + 1}" : string.Empty)
                         + (index > 0 ? $" #{index + 1}" : string.Empty);
 
-                    battery = grid(id, "Battery" + suffix);
+                    battery = newSensor(id, "Battery" + suffix);
                     battery.Manufacturer = Support.SOLNOTECModbus.text(x, 0, 16);
                     battery.Model = model;
                     battery.FirmwareVersion = Support.SOLNOTECModbus.text(x, 32, 16);
@@ -920,12 +920,12 @@ namespace SOLNOTEC.Devices
                 // Known batteries are always kept, even when the telemetry read below fails.
                 found.Add(b);
 
-                // A failed telemetry read leaves the battery out of gone, so its availability is
+                // A failed telemetry read leaves the battery out of present, so its availability is
                 // not restored on this pass.
                 ushort[] a = m.ReadHolding(unit, b + 108, 28);
                 if (a != null)
                 {
-                    gone.Add(battery);
+                    present.Add(battery);
 
                     float temperature = Support.SOLNOTECModbus.float32(a, 0, true);
                     float voltage = Support.SOLNOTECModbus.float32(a, 4, true);
@@ -942,9 +942,9 @@ namespace SOLNOTEC.Devices
                         power = zero;
                     }
 
-                    // eta turns unreadable floats into NaN, so a garbage register reaches the
-                    // sensor as NaN rather than as a huge or infinite value.
-                    if (battery.UpdateMeterProperties(eta(temperature), eta(voltage), eta(current), eta(power), eta(level)))
+                    // validOrNaN turns unreadable floats into NaN, so a garbage register reaches
+                    // the sensor as NaN rather than as a huge or infinite value.
+                    if (battery.UpdateMeterProperties(validOrNaN(temperature), validOrNaN(voltage), validOrNaN(current), validOrNaN(power), validOrNaN(level)))
                         changed.Add(battery);
                 }
             }
@@ -988,7 +988,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Maps anything isValid rejects to NaN and passes valid values through unchanged.
         /// </summary>
-        static float eta(float f)
+        static float validOrNaN(float f)
         {
             if (!isValid(f)) return float.NaN;
 
