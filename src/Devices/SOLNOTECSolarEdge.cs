@@ -25,8 +25,8 @@ namespace SOLNOTEC.Devices
         public const int cPort = 1502; // SolarEdge Modbus/TCP
 
         /// <summary>
-        /// Manufacturer used for an inverter whose common block reports an empty manufacturer is
-        /// the literal in sweepInverter, not this constant.
+        /// Manufacturer of every sensor, and of an inverter whose common block reports an empty
+        /// manufacturer.
         /// </summary>
         public const string cManufacturer = "SolarEdge";
 
@@ -37,7 +37,7 @@ namespace SOLNOTEC.Devices
 
         // ------------------------------------------------------- connection --
 
-        int _ModbusPort = 1502;
+        int _ModbusPort = cPort;
         /// <summary>
         /// Link overwrites this only when it is given a port above zero; checkAddress falls back to
         /// it in the same way.
@@ -556,7 +556,7 @@ namespace SOLNOTEC.Devices
                             created.Add(HouseUse);
                         }
 
-                        if (HouseUse.UpdateMeterProperties(Math.Round(house.Value), (double?)null))
+                        if (HouseUse.UpdateMeterProperties(Math.Round(house.Value), null))
                             changed.Add(HouseUse);
 
                         present.Add(HouseUse);
@@ -675,7 +675,7 @@ namespace SOLNOTEC.Devices
                 };
 
                 if (inv.Manufacturer == string.Empty)
-                    inv.Manufacturer = "SolarEdge";
+                    inv.Manufacturer = cManufacturer;
 
                 // The first unit's inverter supplies the identity of this instance, which ToString
                 // and Name show.
@@ -936,10 +936,9 @@ namespace SOLNOTEC.Devices
                     // a battery that is off reports stale electrical values
                     if (Support.SOLNOTECModbus.uint32(a, 26, true) == 0u)
                     {
-                        float zero = 0f;
-                        current = zero;
-                        voltage = zero;
-                        power = zero;
+                        current = 0f;
+                        voltage = 0f;
+                        power = 0f;
                     }
 
                     // validOrNaN turns unreadable floats into NaN, so a garbage register reaches

@@ -23,7 +23,7 @@ namespace SOLNOTEC.Devices
 
 			// Set locals
 			this.Address       = controller.Address;
-			this.Manufacturer  = "SolarEdge";
+			this.Manufacturer  = SOLNOTECSolarEdge.cManufacturer;
 			this.hasTransition = false;
 
 			this.isReadOnly    = true;
@@ -61,7 +61,7 @@ namespace SOLNOTEC.Devices
 			 */
 			if (!float.IsNaN(level))
 			{
-				var meterLevel = (long)Math.Round((double)Math.Max(0, Math.Min(100, level)));
+				var meterLevel = (long)Math.Round(Math.Max(0, Math.Min(100, level)));
 				modified |= (this.batteryLevelReported == false) || (this.batteryLevel != meterLevel);
 				this.batteryLevel = meterLevel;
 			}
