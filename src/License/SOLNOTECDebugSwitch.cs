@@ -16,9 +16,9 @@ namespace SOLNOTEC.License
 		public SOLNOTEC.Support.SOLNOTECLogger Logger { get { return m_Logger; } }
 			private void setLogger(SOLNOTEC.Support.SOLNOTECLogger v) { m_Logger = v; }
 
-		private bool m_OnInFile;
-		public bool isOn { get { return m_OnInFile; } }
-			private void setIsOn(bool v) { m_OnInFile = v; }
+		private bool m_IsOn;
+		public bool isOn { get { return m_IsOn; } }
+			private void setIsOn(bool v) { m_IsOn = v; }
 
 		private bool m_AtStart;
 		private Assembly m_Assembly;
@@ -47,7 +47,7 @@ namespace SOLNOTEC.License
 			m_AtStart  = atStart;
 
 			setIsOn(atStart);
-			if(isOn == true) Start2();
+			if(isOn == true) StartLogger();
 		}
 
 		/*
@@ -77,7 +77,7 @@ namespace SOLNOTEC.License
 			setDriverVersion(SOLNOTECLicenseFiles.driverVersion(m_Assembly));
 			if (driverVersion == string.Empty) setDriverVersion("0.0.0");
 
-			onConsole?.Invoke("SOLNOTECDebugSwitch.Start2 - For assembly " + asm);
+			onConsole?.Invoke("SOLNOTECDebugSwitch.Start - For assembly " + asm);
 
 			if(m_AtStart == true) { Crestron.SimplSharp.CrestronConsole.PrintLine(m_Module + " " + driverVersion + ". Debug driver logging enabled."); }
 
@@ -149,13 +149,13 @@ namespace SOLNOTEC.License
 
 				setIsOn(localIsOn);
 
-				if(localIsOn == true) Start2();
+				if(localIsOn == true) StartLogger();
 			}
 
 			onChanged?.Invoke(localIsOn);
 		}
 
-		private void Start2()
+		private void StartLogger()
 		{
 			Logger.Start();
 

@@ -53,7 +53,7 @@ namespace SOLNOTEC.Support
             }
             catch (Exception e)
             {
-                lastError = (e.GetBaseException()).Message;
+                lastError = e.GetBaseException().Message;
                 onConsole?.Invoke($"SOLNOTECModbus.Connect {host}:{port} failed {lastError}");
                 Disconnect();
                 return false;
@@ -131,7 +131,7 @@ namespace SOLNOTEC.Support
             }
             catch (Exception e)
             {
-                lastError = (e.GetBaseException()).Message;
+                lastError = e.GetBaseException().Message;
                 onException?.Invoke("SOLNOTECModbus.ReadHolding", e);
                 Disconnect();
                 return null;
